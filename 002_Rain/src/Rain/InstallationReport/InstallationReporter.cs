@@ -282,7 +282,7 @@ namespace Rain.InstallationReport {
             using(WebClient wc = new WebClient()) {
                 try {
                     wc.Credentials = CredentialCache.DefaultCredentials;
-                    byte[] returnByte = wc.DownloadData("http://pv.sohu.com/cityjson?ie=utf-8");
+                    byte[] returnByte = wc.DownloadData(Config.IP_QUERY_URL);
                     string returnStr = System.Text.Encoding.UTF8.GetString(returnByte);
                     wc.Dispose();
                     return Regex.Match(returnStr, @"\d{2,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}").Value;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using ZaltaTix.Conf.JsonConverter;
 using ZaltaTix.Report;
 
 namespace ZaltaTix.Conf
