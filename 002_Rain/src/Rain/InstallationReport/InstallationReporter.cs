@@ -155,27 +155,31 @@ namespace Rain.InstallationReport {
             // once.
             bool bHasPPT = false;
             // Path is joined directly to the file name, so it must end with a separator.
-            if(ppt2007reg != null && File.Exists(ppt2007reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2007|"); };
-            if(bHasPPT == false && ppt2007reg_64 != null && File.Exists(ppt2007reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2007|");
+            if(ppt2007reg?.GetValue("Path") != null && File.Exists(ppt2007reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2007|"); };
+            if(bHasPPT == false && ppt2007reg_64?.GetValue("Path") != null && File.Exists(ppt2007reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2007|");
             bHasPPT = false;
-            if(ppt2010reg != null && File.Exists(ppt2010reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2010|"); }
-            if(bHasPPT == false && ppt2010reg_64 != null && File.Exists(ppt2010reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2010|");
+            if(ppt2010reg?.GetValue("Path") != null && File.Exists(ppt2010reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2010|"); }
+            if(bHasPPT == false && ppt2010reg_64?.GetValue("Path") != null && File.Exists(ppt2010reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2010|");
             bHasPPT = false;
-            if(ppt2013reg != null && File.Exists(ppt2013reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2013|"); }
-            if(bHasPPT == false && ppt2013reg_64 != null && File.Exists(ppt2013reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2013|");
+            if(ppt2013reg?.GetValue("Path") != null && File.Exists(ppt2013reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2013|"); }
+            if(bHasPPT == false && ppt2013reg_64?.GetValue("Path") != null && File.Exists(ppt2013reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2013|");
             bHasPPT = false;
-            if(ppt2016reg != null && File.Exists(ppt2016reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2016|"); }
-            if(bHasPPT == false && ppt2016reg_64 != null && File.Exists(ppt2016reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2016|");
+            if(ppt2016reg?.GetValue("Path") != null && File.Exists(ppt2016reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2016|"); }
+            if(bHasPPT == false && ppt2016reg_64?.GetValue("Path") != null && File.Exists(ppt2016reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2016|");
             bHasPPT = false;
-            if(ppt2018reg != null && File.Exists(ppt2018reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2018|"); }
-            if(bHasPPT == false && ppt2018reg_64 != null && File.Exists(ppt2018reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2018|");
+            if(ppt2018reg?.GetValue("Path") != null && File.Exists(ppt2018reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2018|"); }
+            if(bHasPPT == false && ppt2018reg_64?.GetValue("Path") != null && File.Exists(ppt2018reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2018|");
             bHasPPT = false;
-            if(ppt2019reg != null && File.Exists(ppt2019reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2019|"); }
-            if(bHasPPT == false && ppt2019reg_64 != null && File.Exists(ppt2019reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2019|");
+            if(ppt2019reg?.GetValue("Path") != null && File.Exists(ppt2019reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2019|"); }
+            if(bHasPPT == false && ppt2019reg_64?.GetValue("Path") != null && File.Exists(ppt2019reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2019|");
 
 
             // WPP is looked up only under the current user's hive.
-            if(wpp_cu_user != null && File.Exists(wpp_cu_user.GetValue("InstallRoot").ToString() + "\\office6\\wpp.exe")) { sb.Append("WPP|"); }
+            if(wpp_cu_user?.GetValue("InstallRoot") != null && File.Exists(wpp_cu_user.GetValue("InstallRoot").ToString() + "\\office6\\wpp.exe")) { sb.Append("WPP|"); }
+
+            foreach(Microsoft.Win32.RegistryKey key in new[] { ppt2007reg, ppt2010reg, ppt2013reg, ppt2016reg, ppt2018reg, ppt2019reg,
+                ppt2007reg_64, ppt2010reg_64, ppt2013reg_64, ppt2016reg_64, ppt2018reg_64, ppt2019reg_64, wpp_cu_user })
+                key?.Close();
 
             // Removes the separator left after the last entry.
             return sb.ToString().TrimEnd(new char[] { '|' });
