@@ -7,13 +7,13 @@ namespace InstallationReport
             string type = "install";
             string url1 = string.Empty;
             string url2 = string.Empty;
-            string saveLocation = string.Empty;
+            string lang = string.Empty;
             if (args != null)
             {
                 // Any argument count other than one or two keeps the install defaults.
                 if (args.Length == 1)
                 {
-                    saveLocation = args[0];
+                    lang = args[0];
                 }
                 else if (args.Length == 2)
                 {
@@ -23,8 +23,8 @@ namespace InstallationReport
                 }
             }
 
-            // For a usage event, saveLocation stays empty here.
-            Rain.InstallationReport.InstallationReporter.Report60(type, saveLocation);
+            // For a usage event, lang stays empty here.
+            Rain.InstallationReport.InstallationReporter.Report60(type, lang);
         }
     }
 }
