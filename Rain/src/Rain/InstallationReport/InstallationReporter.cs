@@ -155,7 +155,7 @@ namespace Rain.InstallationReport {
             // once.
             bool bHasPPT = false;
             // Path is joined directly to the file name, so it must end with a separator.
-            if(ppt2007reg?.GetValue("Path") != null && File.Exists(ppt2007reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2007|"); };
+            if(ppt2007reg?.GetValue("Path") != null && File.Exists(ppt2007reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2007|"); }
             if(bHasPPT == false && ppt2007reg_64?.GetValue("Path") != null && File.Exists(ppt2007reg_64.GetValue("Path").ToString() + "POWERPNT.exe")) sb.Append("PPT2007|");
             bHasPPT = false;
             if(ppt2010reg?.GetValue("Path") != null && File.Exists(ppt2010reg.GetValue("Path").ToString() + "POWERPNT.exe")) { bHasPPT = true; sb.Append("PPT2010|"); }
@@ -197,7 +197,6 @@ namespace Rain.InstallationReport {
                 httpWebRequest.Timeout = timeout;
                 httpWebRequest.ContentType = "application/json";
                 if(jsonObj != null) {
-                    var reqJson = JsonConvert.SerializeObject(jsonObj);
                     using(var sw = new StreamWriter(httpWebRequest.GetRequestStream())) {
                         sw.Write(JsonConvert.SerializeObject(jsonObj));
                         sw.Flush();
